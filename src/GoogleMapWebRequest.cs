@@ -43,8 +43,8 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 		/// </summary>
 		private static byte[] KeyIV(byte[] Key, byte[] IV)
 		{
-
-			byte[] bytesIn = Convert.FromBase64String("<encrypted-client-key>");
+			// A stand-in signing key, which only the static map stand-in in stubs/ accepts.
+			byte[] bytesIn = Convert.FromBase64String("vDllFAGmr50B7oGfIJcn7YJOtjNGVkWYWe9oqtmtV/GjXJ8pACHdMn+h8x03FcEeUkT7qunfrtZ/Ql+PnCVHP7Er6g41bMDvrqDqlmK4Vgx703NO979HpNUs8bhMDvSw");
 
 			MemoryStream ms = new MemoryStream();
 			Rijndael alg = Rijndael.Create();
