@@ -117,9 +117,9 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 				Bitmap bmpTimes = MergeTiles(tiles, out ixProdMin, out ixProdMax, out iyProdMin, out iyProdMax);
 				int zoomLevelProd = tiles[0].TileInfo.zoomLevel;
 				var tileTypeProd = tiles[0].TileInfo.tileType;
-				// The source anchor passed on is the lower-left corner of the tile at column ixMin
-				// and top row iyMax, in the inner factory's units.
-				TerPoint terPointProdMax = _googleMapTerrace.TileFactory.GetTileRect(new TileInfo(tileTypeProd, ixProdMin, iyProdMax, zoomLevelProd)).LL;
+				// The source anchor passed on is the mosaic's lower-left corner: that of the tile at
+				// column ixMin and bottom row iyMin, in the inner factory's units.
+				TerPoint terPointProdMax = _googleMapTerrace.TileFactory.GetTileRect(new TileInfo(tileTypeProd, ixProdMin, iyProdMin, zoomLevelProd)).LL;
 				// Source pixel sizes come from the inner grid at its zoom; target sizes come from
 				// this factory's grid at the requested zoom.
 				double xDeltaIn = _googleMapTerrace.TileFactory.GetPixelWidth(zoomLevelProd);
