@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using LANNOLOR.Projections;
 using LANNOLOR.UI.GoogleMap.TiledTerrace.Properties;
 using Xunit;
@@ -89,13 +90,13 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace.Tests
         }
 
         [Fact]
-        public void BackgroundLoadingFillsTheListReportsCompletionAndStopsWhenCancelled()
+        public async Task BackgroundLoadingFillsTheListReportsCompletionAndStopsWhenCancelled()
         {
             var terrace = new TiledTerrace(_root, new GoogleMapTileFactory("test"));
             var events = new List<bool>();
             terrace.OnTerraceTileReady += complete => events.Add(complete);
             var tiles = new List<Tile>();
-            TiledTerrace.GetTiles_UsingTask(CancellationToken.None, terrace, View, Screen, tiles).Wait();
+            await TiledTerrace.GetTiles_UsingTask(CancellationToken.None, terrace, View, Screen, tiles);
 
             int count = terrace.GetTilesInfo(View, Screen).Count;
             Assert.Equal(count, tiles.Count(t => t.ImageOk));
@@ -103,14 +104,14 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace.Tests
             Assert.Equal(Enumerable.Repeat(false, count).Concat(new[] { true }), events);
 
             events.Clear();
-            TiledTerrace.GetTiles_UsingTask(CancellationToken.None, terrace, View, Screen, new List<Tile>()).Wait();
+            await TiledTerrace.GetTiles_UsingTask(CancellationToken.None, terrace, View, Screen, new List<Tile>());
             Assert.Equal(new[] { true }, events);
 
             var fresh = new TiledTerrace(Helpers.NewRoot(), new GoogleMapTileFactory("test"));
             var cancellation = new CancellationTokenSource();
             fresh.OnTerraceTileReady += complete => cancellation.Cancel();
             var none = new List<Tile>();
-            TiledTerrace.GetTiles_UsingTask(cancellation.Token, fresh, View, Screen, none).Wait();
+            await TiledTerrace.GetTiles_UsingTask(cancellation.Token, fresh, View, Screen, none);
             Assert.Empty(none);
         }
 
