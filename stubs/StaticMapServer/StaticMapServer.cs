@@ -6,6 +6,7 @@
  * It checks no signature.
  */
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
@@ -77,17 +78,19 @@ namespace StaticMapServer
             }
         }
 
+        private static readonly Dictionary<string, Color[]> ColoursOfMapType = new Dictionary<string, Color[]>
+        {
+            { "roadmap", new[] { Color.White, Color.Gray } },
+            { "satellite", new[] { Color.DarkGreen, Color.SaddleBrown } },
+            { "terrain", new[] { Color.Khaki, Color.Olive } },
+            { "hybrid", new[] { Color.Navy, Color.Orange } }
+        };
+
         /// <summary>The two colours of a map type's checkerboard, or null for an unknown type.</summary>
         public static Color[] Colours(string maptype)
         {
-            switch (maptype)
-            {
-                case "roadmap": return new[] { Color.White, Color.Gray };
-                case "satellite": return new[] { Color.DarkGreen, Color.SaddleBrown };
-                case "terrain": return new[] { Color.Khaki, Color.Olive };
-                case "hybrid": return new[] { Color.Navy, Color.Orange };
-                default: return null;
-            }
+            Color[] colours;
+            return maptype != null && ColoursOfMapType.TryGetValue(maptype, out colours) ? colours : null;
         }
 
         /// <summary>The checkerboard colour at a longitude and latitude.</summary>
