@@ -74,4 +74,21 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace.Tests
             return StaticMapServer.StaticMapServer.ColourAt(lonLat[0], lonLat[1], zoom, maptype);
         }
     }
+
+    /// <summary>A test that sends the library's requests to the stand-in and caches tiles under a fresh root.</summary>
+    public abstract class StandInTest : IDisposable
+    {
+        protected readonly string _root = Helpers.NewRoot();
+
+        protected StandInTest()
+        {
+            Helpers.UseProxy();
+        }
+
+        public void Dispose()
+        {
+            Helpers.UseProxy();
+            if (Directory.Exists(_root)) Directory.Delete(_root, true);
+        }
+    }
 }

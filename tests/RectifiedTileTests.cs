@@ -8,22 +8,10 @@ using Xunit;
 
 namespace LANNOLOR.UI.GoogleMap.TiledTerrace.Tests
 {
-    public class RectifiedTileTests : IDisposable
+    public class RectifiedTileTests : StandInTest
     {
         // About 6 x 6 km of UTM 32N around 10.2°E 56.15°N
         static readonly TerRect View = new TerRect(new TerPoint(571500, 6220400), new TerPoint(577500, 6226400));
-        readonly string _root = Helpers.NewRoot();
-
-        public RectifiedTileTests()
-        {
-            Helpers.UseProxy();
-        }
-
-        public void Dispose()
-        {
-            Helpers.UseProxy();
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
-        }
 
         /// <summary>
         /// Pixel (i, j) of a rectified tile lies at LL + ((i + 0.5) dx, (511 - j + 0.5) dy) in the

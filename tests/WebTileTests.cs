@@ -14,23 +14,11 @@ using Xunit;
 
 namespace LANNOLOR.UI.GoogleMap.TiledTerrace.Tests
 {
-    public class WebTileTests : IDisposable
+    public class WebTileTests : StandInTest
     {
         // About 18 x 16 km of web mercator around 10.2°E 56.15°N
         static readonly TerRect View = new TerRect(new TerPoint(1126000, 7580000), new TerPoint(1144000, 7596000));
         static readonly Display Screen = new Display(512, 512);
-        readonly string _root = Helpers.NewRoot();
-
-        public WebTileTests()
-        {
-            Helpers.UseProxy();
-        }
-
-        public void Dispose()
-        {
-            Helpers.UseProxy();
-            if (Directory.Exists(_root)) Directory.Delete(_root, true);
-        }
 
         string[] CachedFiles()
         {
