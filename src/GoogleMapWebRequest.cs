@@ -127,7 +127,11 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 				{
 					using (Stream stream = response.GetResponseStream())
 					{
-						bitmap = new Bitmap(stream);
+						// Copied so that the bitmap does not need the stream after it is closed.
+						using (Bitmap streamed = new Bitmap(stream))
+						{
+							bitmap = new Bitmap(streamed);
+						}
 						stream.Dispose();
 						hasDownloaded = true;
 					}
@@ -167,8 +171,12 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 			g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
 			var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
 			g.FillRectangle(Brushes.White, 0, 0, bmp.Width, bmp.Height);
-			g.DrawString(message, new Font("Tahoma", 18), Brushes.Black, rect, format);
+			var font = new Font("Tahoma", 18);
+			g.DrawString(message, font, Brushes.Black, rect, format);
 			g.Flush();
+			font.Dispose();
+			format.Dispose();
+			g.Dispose();
 
 			return bmp;
 		}
