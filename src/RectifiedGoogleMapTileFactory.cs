@@ -56,7 +56,8 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 
 		public override Tile CreateNewTile(TileInfo rectifiedTileInfo)
 		{
-			lock (_reprojectorEngine)
+			ReprojectorEngine reprojectorEngine = _reprojectorEngine;
+			lock (reprojectorEngine)
 			{
 				// A display the size of one output tile, so the inner terrace chooses its zoom as
 				// if drawing this tile's pixel count.
@@ -69,7 +70,7 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 				{
 					// With iSub = 3, each edge of the rectangle is sampled at 5 points to bound
 					// its warped outline.
-					nonrectRect = _reprojectorEngine.InvConvert(rectifiedRect, 3);
+					nonrectRect = reprojectorEngine.InvConvert(rectifiedRect, 3);
 				}
 				catch (Exception)
 				{
@@ -126,7 +127,8 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 				double yDeltaIn = _googleMapTerrace.TileFactory.GetPixelHeight(zoomLevelProd);
 				double xDeltaOut = GetPixelWidth(rectifiedTileInfo.zoomLevel);
 				double yDeltaOut = GetPixelHeight(rectifiedTileInfo.zoomLevel);
-				Bitmap bmpfinal = _reprojectorEngine.Convert_MANGLER_2_STEP_PROJ(bmpTimes, terPointProdMax, xDeltaIn, yDeltaIn, rectifiedLowerLeft, _imageSizeX, _imageSizeY, xDeltaOut, yDeltaOut);
+				Bitmap bmpfinal = reprojectorEngine.Convert_MANGLER_2_STEP_PROJ(bmpTimes, terPointProdMax, xDeltaIn, yDeltaIn, rectifiedLowerLeft, _imageSizeX, _imageSizeY, xDeltaOut, yDeltaOut);
+				bmpTimes.Dispose();
 
 				var image2 = bmpfinal;
 				Tile tile2 = new Tile(rectifiedTileInfo, image2) { ImageOk = !missedImage };

@@ -65,7 +65,9 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
         {
             if(_IsTileInMemory(tileInfo))
             {
-                return _tilesInMemory[tileInfo.ToString()];
+                Tile tile;
+                _tilesInMemory.TryGetValue(tileInfo.ToString(), out tile);
+                return tile;
             }
             return null;
         }
