@@ -158,9 +158,9 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 		/// <summary>
 		/// Fills the bitmap white, then draws black Tahoma 18 text centred both ways.
 		/// </summary>
-		public static System.Drawing.Bitmap DrawStringInBmp(int imageSizeX, int imageSizeY, string message)
+		public static Bitmap DrawStringInBmp(int imageSizeX, int imageSizeY, string message)
 		{
-			var bmp = new System.Drawing.Bitmap(imageSizeX, imageSizeY);
+			var bmp = new Bitmap(imageSizeX, imageSizeY);
 			bmp.MakeTransparent(Color.White);
 			RectangleF rect = new RectangleF(0, 0, bmp.Width, bmp.Height);
 

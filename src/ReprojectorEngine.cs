@@ -95,7 +95,7 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 			for (int i = 0; i <= iSub + 1; i++)
 			{
 				double x = targetRect.LL.X;
-				double y = targetRect.LL.Y + targetRect.Height * i / System.Convert.ToDouble(iSub + 1);
+				double y = targetRect.LL.Y + targetRect.Height * i / (iSub + 1);
 				InvConvert(ref x, ref y);
 				xMinRes = Math.Min(x, xMinRes);
 				xMaxRes = Math.Max(x, xMaxRes);
@@ -106,7 +106,7 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 			for (int i = 0; i <= iSub + 1; i++)
 			{
 				double x = targetRect.UR.X;
-				double y = targetRect.LL.Y + targetRect.Height * i / System.Convert.ToDouble(iSub + 1);
+				double y = targetRect.LL.Y + targetRect.Height * i / (iSub + 1);
 				InvConvert(ref x, ref y);
 				xMinRes = Math.Min(x, xMinRes);
 				xMaxRes = Math.Max(x, xMaxRes);
@@ -116,7 +116,7 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 
 			for (int i = 0; i <= iSub + 1; i++)
 			{
-				double x = targetRect.LL.X + targetRect.Width * i / System.Convert.ToDouble(iSub + 1);
+				double x = targetRect.LL.X + targetRect.Width * i / (iSub + 1);
 				double y = targetRect.UR.Y;
 				InvConvert(ref x, ref y);
 				xMinRes = Math.Min(x, xMinRes);
@@ -128,7 +128,7 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 			for (int i = 0; i <= iSub + 1; i++)
 			{
 
-				double x = targetRect.LL.X + targetRect.Width * i / System.Convert.ToDouble(iSub + 1);
+				double x = targetRect.LL.X + targetRect.Width * i / (iSub + 1);
 				double y = targetRect.LL.Y;
 				InvConvert(ref x, ref y);
 				xMinRes = Math.Min(x, xMinRes);

@@ -95,7 +95,7 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
         /// </summary>
         public double GetTileWidth(int zoomLevel)
         {
-            double upscale = _imageSizeX / Convert.ToDouble(256);
+            double upscale = _imageSizeX / 256.0;
 
             if (_isMapProjection)
             {
@@ -118,7 +118,7 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 
         public double GetTileHeight(int zoomLevel)
         {
-            double upscale = _imageSizeY / Convert.ToDouble(256);
+            double upscale = _imageSizeY / 256.0;
 
             if (_isMapProjection)
             {
@@ -244,8 +244,8 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
         /// </summary>
         public static int GetZoomLevel(TerRect rect, Display display, bool isMapProjection)
         {
-            double fractionX = isMapProjection ? rect.Width / GoogleMapTileFactory.PERIMETER : rect.Width / 360.0;
-            double fractionY = isMapProjection ? rect.Height / GoogleMapTileFactory.PERIMETER : rect.Height / 180.0;
+            double fractionX = isMapProjection ? rect.Width / PERIMETER : rect.Width / 360.0;
+            double fractionY = isMapProjection ? rect.Height / PERIMETER : rect.Height / 180.0;
 
             int zoomY = zoom(display.Height, 256, fractionY);
             int zoomX = zoom(display.Width, 256, fractionX);
