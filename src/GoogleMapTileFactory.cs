@@ -64,15 +64,13 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
             double ytmp = center.Y;
             _reprojector.Convert(ref xtmp, ref ytmp);
 
-            double imgX = xtmp;
-            double imgY = ytmp;
             int zoomLevel = tileInfo.zoomLevel;
             // A positive value is read as seconds and turned into milliseconds (20 gives 20000);
             // zero or a negative value is read as milliseconds after the sign is dropped (-5000
             // gives 5000).
             int timeout = TimeoutInSeconds > 0 ? TimeoutInSeconds * 1000 : -TimeoutInSeconds;
             bool hasDownloaded;
-            Image image = _googleMapWebRequest.GetGoogleMapImage(imgX, imgY, zoomLevel, _imageSizeX, _imageSizeY, GetWebRequestMapType(GoogleMapsMapType), timeout, out hasDownloaded);
+            Image image = _googleMapWebRequest.GetGoogleMapImage(xtmp, ytmp, zoomLevel, _imageSizeX, _imageSizeY, GetWebRequestMapType(GoogleMapsMapType), timeout, out hasDownloaded);
             // ImageOk is false when the image is the drawn timeout or failure message, not a
             // downloaded map.
             Tile tile = new Tile(tileInfo, image) { ImageOk = hasDownloaded };

@@ -130,9 +130,7 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 				Bitmap bmpfinal = reprojectorEngine.Convert_MANGLER_2_STEP_PROJ(bmpTimes, terPointProdMax, xDeltaIn, yDeltaIn, rectifiedLowerLeft, _imageSizeX, _imageSizeY, xDeltaOut, yDeltaOut);
 				bmpTimes.Dispose();
 
-				var image2 = bmpfinal;
-				Tile tile2 = new Tile(rectifiedTileInfo, image2) { ImageOk = !missedImage };
-				return tile2;
+				return new Tile(rectifiedTileInfo, bmpfinal) { ImageOk = !missedImage };
 			}
 		}
 

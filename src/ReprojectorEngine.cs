@@ -186,8 +186,7 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 
 			if (xIndex < 0 || xIndex >= bmp.Width || yIndex < 0 || yIndex >= bmp.Height)
 			{
-				Color c = Color.Black;
-				return c;
+				return Color.Black;
 			}
 			else
 			{
@@ -255,7 +254,6 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 			gr.Reprojector.TypeOfConversion = Reprojector.ConversionType.ProjectionsOnly; // We do not want to change datum, so we perform projections only (bypassing datum conversions)
 			gr.Reprojector.BypassDatumConversions();
 			gr.Initialize(useOldStep0: true);
-			var pfIn = bmpIn.PixelFormat;
 			Rectangle lockRectangleIn = new Rectangle(0, 0, bmpIn.Width, bmpIn.Height);
 			// The input is locked read-only and copied into a managed array, because
 			// ConvertBitmapData works on arrays; the byte count is |stride| * height.
@@ -265,7 +263,6 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 			byte[] arrIn = new byte[bytesIn];
 			Marshal.Copy(ptrIn, arrIn, 0, bytesIn);
 
-			var pfOut = bmpIn.PixelFormat;
 			Rectangle lockRectangleOut = new Rectangle(0, 0, bmpOut.Width, bmpOut.Height);
 			var bmpDataOut = bmpOut.LockBits(lockRectangleOut, System.Drawing.Imaging.ImageLockMode.WriteOnly, bmpOut.PixelFormat);
 			var ptrOut = bmpDataOut.Scan0;

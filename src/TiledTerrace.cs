@@ -110,9 +110,7 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
                 {
                     if(token.IsCancellationRequested) return;
 
-                    Tile tile = null;
-
-                    tile = tiledTerrace.GetTile_FromMemory(tileInfo);
+                    Tile tile = tiledTerrace.GetTile_FromMemory(tileInfo);
                     if(tile != null)
                     {
                         lock(tiles)
