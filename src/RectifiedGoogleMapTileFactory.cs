@@ -115,20 +115,20 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 				int iyProdMin;
 				int iyProdMax;
 
-				Bitmap bmpTimes = MergeTiles(tiles, out ixProdMin, out ixProdMax, out iyProdMin, out iyProdMax);
+				Bitmap bmpMerged = MergeTiles(tiles, out ixProdMin, out ixProdMax, out iyProdMin, out iyProdMax);
 				int zoomLevelProd = tiles[0].TileInfo.zoomLevel;
 				var tileTypeProd = tiles[0].TileInfo.tileType;
 				// The source anchor passed on is the mosaic's lower-left corner: that of the tile at
 				// column ixMin and bottom row iyMin, in the inner factory's units.
-				TerPoint terPointProdMax = _googleMapTerrace.TileFactory.GetTileRect(new TileInfo(tileTypeProd, ixProdMin, iyProdMin, zoomLevelProd)).LL;
+				TerPoint terPointProdMin = _googleMapTerrace.TileFactory.GetTileRect(new TileInfo(tileTypeProd, ixProdMin, iyProdMin, zoomLevelProd)).LL;
 				// Source pixel sizes come from the inner grid at its zoom; target sizes come from
 				// this factory's grid at the requested zoom.
 				double xDeltaIn = _googleMapTerrace.TileFactory.GetPixelWidth(zoomLevelProd);
 				double yDeltaIn = _googleMapTerrace.TileFactory.GetPixelHeight(zoomLevelProd);
 				double xDeltaOut = GetPixelWidth(rectifiedTileInfo.zoomLevel);
 				double yDeltaOut = GetPixelHeight(rectifiedTileInfo.zoomLevel);
-				Bitmap bmpfinal = reprojectorEngine.Convert_MANGLER_2_STEP_PROJ(bmpTimes, terPointProdMax, xDeltaIn, yDeltaIn, rectifiedLowerLeft, _imageSizeX, _imageSizeY, xDeltaOut, yDeltaOut);
-				bmpTimes.Dispose();
+				Bitmap bmpfinal = reprojectorEngine.Convert_MANGLER_2_STEP_PROJ(bmpMerged, terPointProdMin, xDeltaIn, yDeltaIn, rectifiedLowerLeft, _imageSizeX, _imageSizeY, xDeltaOut, yDeltaOut);
+				bmpMerged.Dispose();
 
 				return new Tile(rectifiedTileInfo, bmpfinal) { ImageOk = !missedImage };
 			}

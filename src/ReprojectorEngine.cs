@@ -54,10 +54,10 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 		{
 			double lon;
 			double lat;
-			_mapProjection.Proj2Geo(x, y, out lat, out lon);
-			_reprojector.Convert(ref lat, ref lon);
-			x = lat;
-			y = lon;
+			_mapProjection.Proj2Geo(x, y, out lon, out lat);
+			_reprojector.Convert(ref lon, ref lat);
+			x = lon;
+			y = lat;
 		}
 
 		/// <summary>Convert from the given projection to the spherical mercator projection</summary>
