@@ -7,11 +7,6 @@
  */
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Drawing.Text;
-using System.Security.Cryptography;
-using System.Text;
 using LANNOLOR.UI.GoogleMap.TiledTerrace.Properties;
 using LANNOLOR.Projections;
 

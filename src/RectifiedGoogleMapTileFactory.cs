@@ -9,7 +9,6 @@
 using System.Drawing;
 using System.Collections.Generic;
 using System;
-using LANNOLOR.UI.GoogleMap.TiledTerrace.Properties;
 
 namespace LANNOLOR.UI.GoogleMap.TiledTerrace
 {
