@@ -63,13 +63,9 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
         }
         public Tile GetTile_FromMemory(TileInfo tileInfo)
         {
-            if(_IsTileInMemory(tileInfo))
-            {
-                Tile tile;
-                _tilesInMemory.TryGetValue(tileInfo.ToString(), out tile);
-                return tile;
-            }
-            return null;
+            Tile tile;
+            _tilesInMemory.TryGetValue(tileInfo.ToString(), out tile);
+            return tile;
         }
         public Tile GetTile_FromCache(TileInfo tileInfo)
         {
@@ -233,14 +229,6 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
             get { return _tileFactory; }
         }
 
-        /// <summary>
-        /// Check if Tile is cached in the resource dictionary (memory)
-        /// </summary>
-        /// <param name="tileInfo"></param>
-        bool _IsTileInMemory(TileInfo tileInfo)
-        {
-            return _tilesInMemory.ContainsKey(tileInfo.ToString());
-        }
         /// <summary>
         /// Checks if Tile is cached in the cache folder (disk)
         /// </summary>
